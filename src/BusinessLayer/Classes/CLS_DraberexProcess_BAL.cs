@@ -110,7 +110,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                     // far.
                     if (CancellationToken.IsCancellationRequested)
                     {
-                        var message = "El proceso fue detenido tras 30 minutos de ejecución.";
+                        var message = string.Format("El proceso fue detenido tras {0} minutos de ejecución.", MaximumTime);
                         Funciones.Log("ExecuteProcess: " + message, "ExecuteProcess");
                         ProcessResults.Add(new CLS_TrackingProcess_Info(EntityObjects.Enums.ProcessStep.AbortingExecution, false));
                         ProcessLogBAL.PushLog(ProcessGuid, "Error general", false, message, "", EntityObjects.Enums.eLogType.Error, EntityObjects.Enums.eLogLevel.Support);
@@ -256,9 +256,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
 
                     if (detectedErrorByWebServiceAttempt)
                     {
-                        // This message is the same text used for the web-scraping limit even
-                        // though this branch is for the web service.
-                        var message = "Se ha alcanzado el máximo de descargas por Web Scraping";
+                        var message = "Se ha alcanzado el máximo de descargas por Web Service";
                         ProcessLogBAL.PushLog(processGuid, "Validando descargas por Web Service", false, message, "", EntityObjects.Enums.eLogType.Error, EntityObjects.Enums.eLogLevel.Support);
                     }
 
