@@ -26,26 +26,8 @@ namespace NASA.CONSOFT.CFDI.CORE.Classes
 
         public static CLS_GROUP GetGroupByCode_(string code)
         {
-            return CLS_StubDatabase.Query("SELECT * FROM Groups WHERE Clave = $1 LIMIT 1", r => new CLS_GROUP
-            {
-                ID = (int)r["id"],
-                Clave = r["clave"] as string,
-                Descripcion = r["descripcion"] as string,
-                Nivel = (int)r["nivel"],
-                DiaInicio = (int)r["diainicio"],
-                DiaFin = (int)r["diafin"],
-                HoraInicial = (int)r["horainicial"],
-                MinutoInicial = (int)r["minutoinicial"],
-                HoraFinal = (int)r["horafinal"],
-                MinutoFinal = (int)r["minutofinal"],
-                Lunes = (bool)r["lunes"],
-                Martes = (bool)r["martes"],
-                Miercoles = (bool)r["miercoles"],
-                Jueves = (bool)r["jueves"],
-                Viernes = (bool)r["viernes"],
-                Sabado = (bool)r["sabado"],
-                Domingo = (bool)r["domingo"]
-            }, code).FirstOrDefault();
+            return CLS_StubDatabase.Query("SELECT ID, Clave FROM Groups WHERE Clave = $1 LIMIT 1",
+                r => new CLS_GROUP { ID = (int)r["id"], Clave = r["clave"] as string }, code).FirstOrDefault();
         }
 
         public int Insert()

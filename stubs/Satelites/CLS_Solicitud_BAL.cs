@@ -1,4 +1,4 @@
-// Stand-in for AuditaNET's SAT period requests (the real ones are not available): reads and inserts Solicitudes rows.
+// Stand-in for the framework's SAT period requests (the real ones are not available): reads and inserts Solicitudes rows.
 using System;
 using System.Linq;
 using NASA.PROCNASA.GLOBAL;
