@@ -28,17 +28,20 @@ namespace CFDI.Draberex.Core.Tests
         }
 
         [Fact]
-        public void ExecuteProcess_OverTheScrapingLimitDownloadsOnlyActiveInvoicesByWebService()
+        public void ExecuteProcess_OverTheScrapingLimitDownloadsActiveInvoicesByWebServiceUpToItsLimit()
         {
-            WriteConfiguration(webScrapingLimit: 0, webServiceLimit: 10);
-            PublishAtSAT("33333333-3333-3333-3333-333333333333", issued: true, Today);
+            WriteConfiguration(webScrapingLimit: 0, webServiceLimit: 1);
+            PublishAtSAT("33333333-3333-3333-3333-333333333333", issued: true, Today.AddDays(-1));
             PublishAtSAT("44444444-4444-4444-4444-444444444444", issued: true, Today, active: false);
+            PublishAtSAT("88888888-8888-8888-8888-888888888888", issued: true, Today);
 
             new CLS_DraberexProcess_BAL().ExecuteProcess();
 
             Assert.Equal("33333333-3333-3333-3333-333333333333", Execute("SELECT string_agg(Uuid, ',') FROM Comprobantes WHERE DownloadMethod = 1"));
             Assert.Equal(1, Count("SELECT count(*) FROM ScrapingControl WHERE DownloadMethod = 1"));
-            Assert.Contains("<td>Emitidos</td><td>1</td>", Assert.Single(Notices("DRABEREX_DAILY_SQUARE_ERROR")));
+            var notice = Assert.Single(Notices("DRABEREX_DAILY_SQUARE_ERROR"));
+            Assert.Contains("<td>Emitidos</td><td>2</td>", notice);
+            Assert.DoesNotContain("máximo de descargas", notice);
         }
 
         [Fact]
@@ -58,6 +61,18 @@ namespace CFDI.Draberex.Core.Tests
             Assert.Contains("<td>Emitido</td>", notice);
             Assert.Contains("<td>Recibido</td>", notice);
             Assert.Empty(Notices("DRABEREX_DAILY_SQUARE_ERROR"));
+        }
+
+        [Fact]
+        public void ExecuteProcess_WhenTheScrapingMinutesRunOutLeavesTheRestTimedOut()
+        {
+            WriteConfiguration(webScrapingLimit: 10, webServiceLimit: 10, webScrapingMinutes: 0);
+            PublishAtSAT("99999999-9999-9999-9999-999999999999", issued: true, Today);
+
+            new CLS_DraberexProcess_BAL().ExecuteProcess();
+
+            Assert.Equal(0, Count("SELECT count(*) FROM Comprobantes"));
+            Assert.Contains("Se ha alcanzado el tiempo máximo de ejecución del proceso por Web Scraping", Assert.Single(Notices("DRABEREX_DAILY_SQUARE_ERROR")));
         }
 
         [Fact]

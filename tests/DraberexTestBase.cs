@@ -66,13 +66,14 @@ namespace CFDI.Draberex.Core.Tests
             return Convert.ToInt64(Execute(sql, values));
         }
 
-        protected void WriteConfiguration(int webScrapingLimit, int webServiceLimit, int mainProcessMinutes = 30)
+        protected void WriteConfiguration(int webScrapingLimit, int webServiceLimit, int mainProcessMinutes = 30, int webScrapingMinutes = 20)
         {
             File.WriteAllText(ConfigurationPath, string.Format(
                 "<CLS_Configuration_Info><MaximumExecutionTimeOfTheMainProcess>{0}</MaximumExecutionTimeOfTheMainProcess>" +
                 "<MaximumWebScrapingDownloadsPerDay>{1}</MaximumWebScrapingDownloadsPerDay>" +
-                "<MaximumWebServiceDownloadsPerDay>{2}</MaximumWebServiceDownloadsPerDay></CLS_Configuration_Info>",
-                mainProcessMinutes, webScrapingLimit, webServiceLimit));
+                "<MaximumWebServiceDownloadsPerDay>{2}</MaximumWebServiceDownloadsPerDay>" +
+                "<MaximumExecutionTimeOfWebScraping>{3}</MaximumExecutionTimeOfWebScraping></CLS_Configuration_Info>",
+                mainProcessMinutes, webScrapingLimit, webServiceLimit, webScrapingMinutes));
         }
 
         /// <summary>
