@@ -1,5 +1,7 @@
 using CFDI.Draberex.Core.BusinessLayer.Classes;
+using Npgsql;
 using System;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CFDI.Draberex.Core.Tests
@@ -86,6 +88,30 @@ namespace CFDI.Draberex.Core.Tests
             var notice = Assert.Single(Notices("DRABEREX_DAILY_SQUARE_ERROR"));
             Assert.Contains("El proceso fue detenido tras 0 minutos de ejecución.", notice);
             Assert.Equal(0, Count("SELECT count(*) FROM Comprobantes"));
+        }
+
+        [Fact]
+        public void ExecuteProcess_StoppedWhileAStepIsRunningWaitsForThatStepBeforeItsLastChecks()
+        {
+            WriteConfiguration(webScrapingLimit: 10, webServiceLimit: 10, mainProcessMinutes: 1);
+            PublishAtSAT("12121212-1212-1212-1212-121212121212", issued: true, Today);
+            var connectionString = Environment.GetEnvironmentVariable("SystemConnectionString") + ";Command Timeout=0";
+
+            // A slow database: storing the XML waits until five seconds after the time limit.
+            using (var connection = new NpgsqlConnection(connectionString))
+            {
+                connection.Open();
+                var transaction = connection.BeginTransaction();
+                new NpgsqlCommand("LOCK TABLE Comprobantes IN EXCLUSIVE MODE", connection, transaction).ExecuteNonQuery();
+                var release = Task.Delay(TimeSpan.FromSeconds(65)).ContinueWith(_ => transaction.Commit());
+
+                new CLS_DraberexProcess_BAL(connectionString).ExecuteProcess();
+
+                Assert.Equal(1, Count("SELECT count(*) FROM ScrapingControl"));
+                release.Wait();
+            }
+            Assert.Equal(1, Count("SELECT count(*) FROM Comprobantes"));
+            Assert.Equal(0, Count("SELECT count(*) FROM ProcessLogs"));
         }
     }
 }

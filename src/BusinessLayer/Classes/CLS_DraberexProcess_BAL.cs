@@ -71,6 +71,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
 
                 var taskCreated = false;
                 bool exit = false;
+                Task worker = null;
 
                 try
                 {
@@ -90,7 +91,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                             // it returns, whether it finished or caught its own error. The token
                             // passed here only stops a task that has not yet started. It does not
                             // interrupt one that is already running.
-                            Task.Factory.StartNew(() =>
+                            worker = Task.Factory.StartNew(() =>
                             {
                                 ExecuteDraberexProcess(startDate, endDate, companyRfc);
                                 exit = true;
@@ -105,9 +106,13 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                 }
                 finally
                 {
-                    // Cancellation means the time limit expired, possibly while the worker is
-                    // still running. ProcessResults may therefore hold only the steps completed so
+                    // The worker stops at its next cancellation check. It is waited for, so that
+                    // it no longer touches ProcessResults or the logs below. Cancellation means the
+                    // time limit expired, and ProcessResults may hold only the steps completed so
                     // far.
+                    if (worker != null)
+                        Task.WaitAny(worker);
+
                     if (CancellationToken.IsCancellationRequested)
                     {
                         var message = string.Format("El proceso fue detenido tras {0} minutos de ejecución.", MaximumTime);

@@ -275,7 +275,13 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
                         resultProcess.FieldsRelations.Add(field);
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // A request or company that cannot be read sends nothing, so no notice gives a
+                    // wrong count of sent requests.
+                    Funciones.Log("DraberexInformationNotification: " + ex.Message);
+                    return;
+                }
 
                 // When no requests could be read, nothing is sent and the started process is never
                 // ended.
@@ -421,7 +427,10 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Funciones.Log("DraberexErrorNotification: " + ex.Message);
+                }
 
                 int fieldsCount = ((resultProcess.FieldsRelations != null && resultProcess.FieldsRelations.Any()) ? resultProcess.FieldsRelations.Count : 0);
                 if (fieldsCount <= 0)
