@@ -244,20 +244,20 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                 }
                 else if (enabledWebService)
                 {
-                    var issuedMissingInvoices = missingInvoices.FindAll(x => x.Status);
-                    if (issuedMissingInvoices.Any())
+                    var activeMissingInvoices = missingInvoices.FindAll(x => x.Status);
+                    if (activeMissingInvoices.Any())
                     {
                         CancellationToken.ThrowIfCancellationRequested();
 
-                        processStatus = DownloadMissingInvoicesByWebService(processGuid, startDate, endDate, issuedMissingInvoices);
+                        processStatus = DownloadMissingInvoicesByWebService(processGuid, startDate, endDate, activeMissingInvoices);
                         ProcessResults.Add(new CLS_TrackingProcess_Info(EntityObjects.Enums.ProcessStep.DownloadingMissingInvoices, processStatus));
                     }
 
                     // Only invoices with Status set are sent to the web service, so only they are
                     // checked for undownloaded or timed-out results.
                     var detectedErrorByWebServiceAttempt = !ProcessResults.Any(x => x.Step == EntityObjects.Enums.ProcessStep.DownloadingMissingInvoices && !x.Result)
-                                                        && issuedMissingInvoices.Any()
-                                                        && issuedMissingInvoices.All(x => !x.Downloaded);
+                                                        && activeMissingInvoices.Any()
+                                                        && activeMissingInvoices.All(x => !x.Downloaded);
 
                     if (detectedErrorByWebServiceAttempt)
                     {
@@ -266,8 +266,8 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                     }
 
                     var detectedErrorByWebServiceTimeOut = !ProcessResults.Any(x => x.Step == EntityObjects.Enums.ProcessStep.DownloadingMissingInvoices && !x.Result)
-                                                        && issuedMissingInvoices.Any()
-                                                        && issuedMissingInvoices.All(x => x.TimeOut);
+                                                        && activeMissingInvoices.Any()
+                                                        && activeMissingInvoices.All(x => x.TimeOut);
 
                     if (detectedErrorByWebServiceTimeOut)
                     {
@@ -340,11 +340,11 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                 // The run counts as failed if any of its logs has an error message. Notification
                 // retry errors are excluded because TryToSendNotification writes them with exactly
                 // this description.
-                var catchUncaughedException = ProcessLogBAL.GetLogsByProcessGuidAsList(processGuid).Any(x => !string.IsNullOrWhiteSpace(x.ErrorMessage) && !x.DescriptionStep.Equals("Error al enviar la notificación, reintento en 1 minuto.", StringComparison.OrdinalIgnoreCase));
+                var anyErrorLogged = ProcessLogBAL.GetLogsByProcessGuidAsList(processGuid).Any(x => !string.IsNullOrWhiteSpace(x.ErrorMessage) && !x.DescriptionStep.Equals("Error al enviar la notificación, reintento en 1 minuto.", StringComparison.OrdinalIgnoreCase));
 
-                ProcessResults.Add(new CLS_TrackingProcess_Info(EntityObjects.Enums.ProcessStep.FinishingProcess, !catchUncaughedException));
+                ProcessResults.Add(new CLS_TrackingProcess_Info(EntityObjects.Enums.ProcessStep.FinishingProcess, !anyErrorLogged));
 
-                var messageStep = catchUncaughedException ? "El proceso finalizó pero se presentaron uno o varios errores, favor de revisar los logs para obtener más información" : "Proceso finalizado correctamente";
+                var messageStep = anyErrorLogged ? "El proceso finalizó pero se presentaron uno o varios errores, favor de revisar los logs para obtener más información" : "Proceso finalizado correctamente";
                 ProcessLogBAL.PushLog(processGuid, messageStep, true, "", "");
             }
             catch (Exception ex)
@@ -503,7 +503,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
         private bool TryToSendNotification(string processGuid, EntityObjects.Enums.NotificationType notificationType)
         {
             int retries = 3;
-            bool result = false;
+            bool failed = false;
 
             while (retries > 0)
             {
@@ -524,13 +524,13 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                             break;
                     }
 
-                    // A false result means the send succeeded. The method returns !result, so it
-                    // returns true on success and false once all three attempts have thrown.
-                    result = false;
+                    // The method returns !failed, so it returns true on success and false once all
+                    // three attempts have thrown.
+                    failed = false;
                 }
                 catch (Exception ex)
                 {
-                    result = true;
+                    failed = true;
                     // Each failed attempt uses up a retry and waits one minute, so three failures
                     // block the caller for about three minutes.
                     retries--;
@@ -542,7 +542,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                 break;
             }
 
-            return !result;
+            return !failed;
         }
 
         /// <summary>
@@ -586,8 +586,8 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
                 // The first instant of the current month minus one second gives the last second of
                 // the previous month. This is the cutoff passed for deleting historical
                 // scraping-control rows.
-                var firstDayOfLastMonth = new DateTime(currentDate.Year, currentDate.Month, 1, 0, 0, 0).AddSeconds(-1);
-                ScrapingControlBAL.DeleteHistoricalRegisters(firstDayOfLastMonth);
+                var lastSecondOfLastMonth = new DateTime(currentDate.Year, currentDate.Month, 1, 0, 0, 0).AddSeconds(-1);
+                ScrapingControlBAL.DeleteHistoricalRegisters(lastSecondOfLastMonth);
             }
             catch (Exception ex)
             {

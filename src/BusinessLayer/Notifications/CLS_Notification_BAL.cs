@@ -346,15 +346,15 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
                     if (_error.Contains(": ") || _error.Contains(":") || _error.Contains("= ") || _error.Contains("="))
                     {
                         var _splitted = _error.Split(new string[] { ": ", ":", "= ", "=" }, StringSplitOptions.RemoveEmptyEntries)?.ToList();
-                        var firstError = _splitted?.LastOrDefault();
+                        var lastSegment = _splitted?.LastOrDefault();
 
                         // When the last segment is blank, the continue skips the full message as
                         // well, so that log entry adds nothing.
-                        if (string.IsNullOrWhiteSpace(firstError))
+                        if (string.IsNullOrWhiteSpace(lastSegment))
                             continue;
 
-                        if (!_errores.Contains(firstError))
-                            _errores.Add(firstError);
+                        if (!_errores.Contains(lastSegment))
+                            _errores.Add(lastSegment);
                     }
 
                     if (!_errores.Contains(_error))
