@@ -414,11 +414,9 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
 
             if (missingInvoices != null)
             {
-                var lstIssuedMissingInvoices = missingInvoices.FindAll(x => x.Type == CLS_MissingInvoice_Info.InvoiceType.Issued);
-                Funciones.Log(string.Format("Comprobantes emitidos faltantes del {0:s} al {1:s}: {2}", startDate, endDate, lstIssuedMissingInvoices.Count), "ExecuteProcess");
+                Funciones.Log(string.Format("Comprobantes emitidos faltantes del {0:s} al {1:s}: {2}", startDate, endDate, missingInvoices.FindAll(x => x.Type == CLS_MissingInvoice_Info.InvoiceType.Issued).Count), "ExecuteProcess");
 
-                lstIssuedMissingInvoices = missingInvoices.FindAll(x => x.Type == CLS_MissingInvoice_Info.InvoiceType.Received);
-                Funciones.Log(string.Format("Comprobantes recibidos faltantes del {0:s} al {1:s}: {2}", startDate, endDate, lstIssuedMissingInvoices.Count), "ExecuteProcess");
+                Funciones.Log(string.Format("Comprobantes recibidos faltantes del {0:s} al {1:s}: {2}", startDate, endDate, missingInvoices.FindAll(x => x.Type == CLS_MissingInvoice_Info.InvoiceType.Received).Count), "ExecuteProcess");
             }
 
             return missingInvoices;
@@ -551,7 +549,6 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
         /// </summary>
         private void ValidateMissings(string processGuid, DateTime startDate, DateTime endDate, string companyRfc)
         {
-            var endDateTemp = Funciones.GetFlatEndDate(endDate);
             ProcessLogBAL.PushLog(processGuid, "Validando UUIDs Faltantes", true, "", "");
             var missingInvoices = GetMissingInvoices(processGuid, startDate, endDate, companyRfc);
             // Recording this step lets ExecuteProcess skip a second validation after a timeout.
@@ -565,7 +562,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Classes
             if (missingInvoices.Any())
             {
                 var startDateAsString = string.Format("{0:yyyy-MM-dd HH:mm:ss}", startDate);
-                var endDateAsString = string.Format("{0:yyyy-MM-dd HH:mm:ss}", endDateTemp);
+                var endDateAsString = string.Format("{0:yyyy-MM-dd HH:mm:ss}", Funciones.GetFlatEndDate(endDate));
 
                 ProcessLogBAL.PushLog(processGuid, "Enviando notificación de faltantes", true, "", startDateAsString + ";" + endDateAsString);
                 var processStatus = TryToSendNotification(processGuid, EntityObjects.Enums.NotificationType.SquareError);

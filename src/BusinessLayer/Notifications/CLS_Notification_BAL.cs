@@ -234,11 +234,11 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
 
             // Only the most recent log entry with non-blank AdditionalData is used. Earlier
             // entries for the same process are ignored.
-            var data = informationLogs?.LastOrDefault(x => !string.IsNullOrWhiteSpace(x.AdditionalData))?.AdditionalData;
+            var data = informationLogs.LastOrDefault(x => !string.IsNullOrWhiteSpace(x.AdditionalData)).AdditionalData;
             // Tokens may be separated by commas or semicolons, with or without a trailing space.
             // Each token must parse as an integer. This method has no try block, so a non-numeric
             // token makes Convert.ToInt32 throw to the caller.
-            var ids = data?.Split(new string[] { ",", ";", ", ", "; " }, StringSplitOptions.RemoveEmptyEntries)?.ToList()?.Select(x => Convert.ToInt32(x.Trim()))?.ToList();
+            var ids = data.Split(new string[] { ",", ";", ", ", "; " }, StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToInt32(x.Trim())).ToList();
             DraberexInformationNotification(ids);
         }
 
@@ -314,16 +314,16 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
             if (missingInvoicesLogs == null || !missingInvoicesLogs.Any() || !missingInvoicesLogs.Any(x => !string.IsNullOrWhiteSpace(x.AdditionalData)))
                 return;
 
-            var data = missingInvoicesLogs?.LastOrDefault(x => !string.IsNullOrWhiteSpace(x.AdditionalData))?.AdditionalData;
+            var data = missingInvoicesLogs.LastOrDefault(x => !string.IsNullOrWhiteSpace(x.AdditionalData)).AdditionalData;
             // The first token is taken as the start date and the last as the end date, so the log
             // must write them in that order. Any tokens in between are parsed but not used. A
             // token that is not a date makes Convert.ToDateTime throw to the caller, because this
             // method has no try block.
-            var dateList = data?.Split(new string[] { ",", ";", ", ", "; " }, StringSplitOptions.RemoveEmptyEntries)?.ToList()?.Select(x => Convert.ToDateTime(x.Trim()))?.ToList();
-            // DateTime.MinValue marks a missing date. The overload that takes dates returns
-            // without sending anything when either bound is MinValue.
-            DateTime startDate = dateList?.FirstOrDefault() ?? DateTime.MinValue;
-            DateTime endDate = dateList?.LastOrDefault() ?? DateTime.MinValue;
+            var dateList = data.Split(new string[] { ",", ";", ", ", "; " }, StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToDateTime(x.Trim())).ToList();
+            // An empty list gives DateTime.MinValue, which marks a missing date. The overload that
+            // takes dates returns without sending anything when either bound is MinValue.
+            DateTime startDate = dateList.FirstOrDefault();
+            DateTime endDate = dateList.LastOrDefault();
 
             // Log entries are ordered by date, so the error lines come out in chronological order.
             // Only entries with a non-blank ErrorMessage are used.
@@ -345,8 +345,7 @@ namespace CFDI.Draberex.Core.BusinessLayer.Notifications
                     // timeout". Each distinct string is added only once.
                     if (_error.Contains(": ") || _error.Contains(":") || _error.Contains("= ") || _error.Contains("="))
                     {
-                        var _splitted = _error.Split(new string[] { ": ", ":", "= ", "=" }, StringSplitOptions.RemoveEmptyEntries)?.ToList();
-                        var lastSegment = _splitted?.LastOrDefault();
+                        var lastSegment = _error.Split(new string[] { ": ", ":", "= ", "=" }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
 
                         // When the last segment is blank, the continue skips the full message as
                         // well, so that log entry adds nothing.
