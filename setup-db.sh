@@ -11,7 +11,16 @@ fi
 
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep -q "^$version main" || pg_createcluster "$version" main
-pg_lsclusters -h | grep -q "^$version main .* online" || pg_ctlcluster "$version" main start
+if ! pg_lsclusters -h | grep -q "^$version main .* online"; then
+    # A server killed before it could clean up leaves its socket lock behind, and while its owner
+    # is gone or not yet reaped the new server refuses to start.
+    for lock in /var/run/postgresql/.s.PGSQL.*.lock; do
+        [ -f "$lock" ] || continue
+        state=$(ps -o stat= -p "$(head -n 1 "$lock")" || true)
+        if [ -z "$state" ] || [[ $state == Z* ]]; then rm -f "$lock"; fi
+    done
+    pg_ctlcluster "$version" main start
+fi
 
 as_postgres() { su postgres -c "$1"; }
 as_postgres "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'draberex'\"" | grep -q 1 ||
